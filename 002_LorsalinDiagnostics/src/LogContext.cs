@@ -11,10 +11,10 @@ public static class LogContext
     private static readonly AsyncLocal<ImmutableDictionary<string, object>?> _current = new();
 
     /// <summary>
-    /// Before any Push in this flow the value is null despite the non-null type; internal callers
-    /// use GetCurrent instead.
+    /// Before any Push in this flow this is the empty snapshot; internal callers use GetCurrent
+    /// instead.
     /// </summary>
-    public static IReadOnlyDictionary<string, object> Current => _current.Value!;
+    public static IReadOnlyDictionary<string, object> Current => _current.Value ?? ImmutableDictionary<string, object>.Empty;
 
     public static IDisposable Push(string key, object value)
     {

@@ -13,7 +13,7 @@ public sealed class LogHandlerOptions
     /// <summary>
     /// Default minimum level when no per-category override matches.
     /// </summary>
-    public LogLevel MinLevel { get; set; } = LogLevel.Info;
+    public LogLevel MinLevel { get; set; } = LogLevel.Information;
 
 
     /// <summary>
@@ -36,7 +36,7 @@ public sealed class LogHandlerOptions
     /// `LogLevel` at or above this level is guaranteed to be written
     /// synchronously (bypasses buffer). Default = Warning.
     /// </summary>
-    public LogLevel GuaranteedLevel { get; set; } = LogLevel.Warn;
+    public LogLevel GuaranteedLevel { get; set; } = LogLevel.Warning;
 
     /// <summary>
     /// `LogLevel` at or above this level forces an immediate flush of the current batch.
@@ -89,7 +89,7 @@ public sealed class LogHandlerOptions
         static bool TryParse(string? value, out LogLevel level)
         {
             // Placeholder only; callers read level solely when TryParse returns true.
-            level = LogLevel.Info;
+            level = LogLevel.Information;
             if (string.IsNullOrWhiteSpace(value)) return false;
 
             // accept numeric legacy ints directly
@@ -116,8 +116,8 @@ public sealed class LogHandlerOptions
         {
             <= 1 => LogLevel.Trace,
             2 => LogLevel.Debug,
-            3 => LogLevel.Info,
-            <= 6 => LogLevel.Warn,
+            3 => LogLevel.Information,
+            <= 6 => LogLevel.Warning,
             _ => LogLevel.Error
         };
     }
@@ -153,5 +153,12 @@ public sealed class FileSinkOptions
 }
 
 public sealed class ConsoleSinkOptions { public bool Enabled { get; set; } }
-public sealed class DbSinkOptions { public bool Enabled { get; set; } }
+public sealed class DbSinkOptions
+{
+    public bool Enabled { get; set; }
+    /// <summary>
+    /// SQLite connection string, e.g. "Data Source=lorsalin-log.db".
+    /// </summary>
+    public string ConnectionString { get; set; } = "Data Source=lorsalin-log.db";
+}
 public sealed class ObservabilitySinkOptions { public bool Enabled { get; set; } }

@@ -59,8 +59,8 @@ public sealed class LogPipeline : ILogHandler, IAsyncDisposable
         _flushOn = _options.FlushOnLevel;
 
         var mode = _options.DropPolicy.Equals("DropOldest", StringComparison.OrdinalIgnoreCase)
-            ? BoundedChannelFullMode.DropNewest
-            : BoundedChannelFullMode.DropOldest;
+            ? BoundedChannelFullMode.DropOldest
+            : BoundedChannelFullMode.DropNewest;
 
         // Canale informativo: capacita' pari a _capacity con la drop policy
         // configurata; il drain lo consuma dopo il canale primario.
