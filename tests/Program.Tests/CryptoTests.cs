@@ -78,7 +78,7 @@ public sealed class CrlicReaderTests
     [InlineData(256, "CRLIX\0", ".crlic magic bytes mismatch.")]
     public void AMalformedFileIsInvalidWithTheParsersMessage(int pubSigLength, string magic, string reason)
     {
-        var result = CrlicReader.Verify(Build(new byte[pubSigLength], magic)[..(296 - 256 + pubSigLength)], StoreKey);
+        var result = CrlicReader.Verify(Build(new byte[pubSigLength], magic), StoreKey);
 
         Assert.False(result.IsValid);
         Assert.Equal(reason, result.Reason);
