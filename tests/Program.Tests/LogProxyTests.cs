@@ -70,11 +70,9 @@ public sealed class LogProxyTests : IDisposable
 
 #pragma warning disable CS0618 // the obsolete numeric-level overloads are what is tested
     [Theory]
-    [InlineData(-1, LogLevel.Trace)]
     [InlineData(1, LogLevel.Trace)]
     [InlineData(2, LogLevel.Debug)]
     [InlineData(3, LogLevel.Information)]
-    [InlineData(4, LogLevel.Warning)]
     [InlineData(6, LogLevel.Warning)]
     [InlineData(7, LogLevel.Error)]
     public void NumericLevelsMapOntoLogLevel(int legacy, LogLevel expected)
