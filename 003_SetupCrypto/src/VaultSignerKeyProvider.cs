@@ -64,9 +64,10 @@ public sealed class VaultSignerKeyProvider : ISignerKeyProvider
             {
                 fetched = await FetchFromVaultAsync(ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                // Vault unreachable etc → log and fall through to fallback.
+                // Vault unreachable etc → log and fall through to fallback; the caller's own
+                // cancellation propagates.
                 Console.Error.WriteLine(
                     $"[VaultSignerKeyProvider] Vault fetch failed: {ex.Message}. Falling back to embedded key.");
             }
