@@ -39,10 +39,9 @@ public sealed class ChoiceDialog : Window
 
         foreach (var choice in choices)
         {
-            var captured = choice;
             var btn = new Button
             {
-                Content = captured,
+                Content = choice,
                 Margin = new Thickness(8, 0, 0, 0),
                 MinWidth = 120,
             };
@@ -50,7 +49,7 @@ public sealed class ChoiceDialog : Window
             {
                 // Set the result before Close, so the null that the Closed handler offers
                 // afterwards is ignored.
-                _tcs.TrySetResult(captured);
+                _tcs.TrySetResult(choice);
                 Close();
             };
             buttonPanel.Children.Add(btn);
